@@ -1,0 +1,3 @@
+using Rifts.Launcher.Core;
+
+return Packaging.Run(args);
