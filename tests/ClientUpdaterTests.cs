@@ -69,6 +69,12 @@ public class ClientUpdaterTests
         await Assert.ThrowsAsync<InvalidDataException>(() => updater.ApplyAsync(manifest, plan));
         Assert.Empty(Directory.GetFiles(dir["game"], "*", SearchOption.AllDirectories));
 
+        string mine = dir.Write("mine.txt", "mine");
+        dir.Write("out/mine.txt", "served");
+        manifest.Files[0].Sha256 = "../../mine.txt";
+        await Assert.ThrowsAsync<InvalidDataException>(() => updater.ApplyAsync(manifest, plan));
+        Assert.Equal("mine", File.ReadAllText(mine));
+
         manifest.Files[0].Path = "../escaped.exe";
         Assert.Throws<InvalidDataException>(() => updater.Plan(manifest));
     }

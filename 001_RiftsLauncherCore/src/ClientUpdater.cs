@@ -105,7 +105,7 @@ public sealed class ClientUpdater
         {
             ManifestFile file = plan.Download[i];
             string target = Path.Combine(_installDir, SafeRelative(file.Path));
-            string part = Path.Combine(temp, file.Sha256);
+            string part = Path.Combine(temp, Path.GetFileName(file.Sha256));
 
             using (HttpResponseMessage response = await _http.GetAsync(FileUri(file.Sha256), HttpCompletionOption.ResponseHeadersRead, cancellationToken))
             {
